@@ -35,6 +35,24 @@ public sealed class ActivationClient
         return new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(25) };
     }
 
+    public async Task<ActivationJob> ActivateAsync(string license, DeviceIdentity identity, string deviceName,
+        CancellationToken ct)
+    {
+        var job = await RequestAsync("activations", license, identity,
+            new { device_id = identity.Id, device_name = deviceName, platform = "windows" }, ct);
+        // The server prepares the configuration in the background, so the job is polled about
+        // once a second until it ends; the caller's token cancels the wait.
+        while (job.Status is "queued" or "running")
+        {
+            await Task.Delay(TimeSpan.FromSeconds(1), ct);
+            job = await RequestAsync($"activations/{job.Id}", license, identity, null, ct);
+        }
+        if (job.Status == "expired") throw new ObvirexException("expired");
+        if (job.Status == "failed") throw new ObvirexException(job.ErrorCode ?? "unavailable");
+        if (string.IsNullOrEmpty(job.Configuration)) throw new ObvirexException("invalid_response");
+        return job;
+    }
+
     private async Task<ActivationJob> RequestAsync(string path, string license, DeviceIdentity identity, object? body,
         CancellationToken ct)
     {
@@ -303,7 +321,7 @@ public sealed class ConnectionController
     {
         try
         {
-            var addresses = await Dns.GetHostAddressesAsync("vpn.protect-net.example", ct).WaitAsync(TimeSpan.FromSeconds(8), ct);
+            var addresses = await Dns.GetHostAddressesAsync(VpnConfiguration.Gateway, ct).WaitAsync(TimeSpan.FromSeconds(8), ct);
             // IPv4 is preferred and IPv6 is the fallback. No address of either family counts as a
             // DNS failure.
             return addresses.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork)

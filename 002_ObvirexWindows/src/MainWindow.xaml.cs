@@ -13,11 +13,12 @@ namespace Obvirex.Windows;
 public partial class MainWindow
 {
     private readonly WindowsVault vault = new();
-    private readonly HttpClient http;
+    private readonly HttpClient http = ActivationClient.CreateHttpClient();
     private readonly ConnectionController controller;
     private WinSparkleClient? updater;
     private readonly bool preview;
-    private readonly ConnectionGuidePreferences guidePreferences;
+    private readonly ConnectionGuidePreferences guidePreferences =
+        new(System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Obvirex-i", "guide-seen"));
     private bool welcomeChecked;
     private bool ready;
     private bool closing;
@@ -126,7 +127,7 @@ public partial class MainWindow
         try
         {
             // Failed counts as idle, so the same button retries the connection. Any other phase,
-            // including Connecting, disconnects, which is how "Cancelar" works.
+            // including Activating, disconnects, which is how "Cancelar" works.
             if (controller.Status.Phase is ConnectionPhase.Disconnected or ConnectionPhase.Failed)
                 await controller.ConnectAsync(LicenseBox.Password, Environment.MachineName);
             else await controller.DisconnectAsync();
@@ -139,14 +140,14 @@ public partial class MainWindow
     private void Apply(ConnectionStatus status)
     {
         var isIdle = status.Phase is ConnectionPhase.Disconnected or ConnectionPhase.Failed;
-        var isConnected = status.Phase == ConnectionPhase.Connected;
+        var isConnected = status.Phase == ConnectionPhase.Protected;
         var updating = controller.UpdateInstallationInProgress;
         // An update in progress overrides the phase text. Phases without a fixed label, such as
-        // Connecting, show the controller's own message.
+        // Activating, show the controller's own message.
         StatusText.Text = updating ? "Preparando actualizacion..." : status.Phase switch
         {
             ConnectionPhase.Disconnected => "Sin conexión",
-            ConnectionPhase.Connected => "Conexión protegida",
+            ConnectionPhase.Protected => "Conexión protegida",
             ConnectionPhase.Disconnecting => "Desconectando...",
             _ => status.Message
         };
@@ -258,7 +259,7 @@ public partial class MainWindow
         // Forcing ready outside preview would enable controls before the real load has run.
         if (!preview) throw new InvalidOperationException("Preview state is test-only");
         ready = true;
-        Apply(new(phase, phase == ConnectionPhase.Connecting ? "Conectando..." : "Verificando conexion..."));
+        Apply(new(phase, phase == ConnectionPhase.Activating ? "Conectando..." : "Verificando conexion..."));
         UpdatePendingPanel.Visibility = updatePending ? Visibility.Visible : Visibility.Collapsed;
         PreviewNotice.Visibility = Visibility.Visible;
     }

@@ -95,13 +95,12 @@ public sealed class WinSparkleClient(Func<bool> reserveInstallation, Action requ
         Native.SetRegistryPath(RegistryPath);
         Native.SetAppDetails("Obvirex Insurance Spa", "Obvirex-i Windows",
             typeof(UpdateSettings).Assembly.GetName().Version!.ToString(3));
-        Native.SetFeed("https://updates.example/windows/updates/pilot.xml");
+        Native.SetFeed(UpdateSettings.FeedUrl);
         // Stops startup if the signing key is rejected, so the updater never runs without
         // signature trust.
         if (Native.SetEdPublicKey(UpdateSettings.PublicKey) != 1)
             throw new InvalidOperationException("Update signature trust could not be initialized");
-        // 21,600 seconds is 6 hours.
-        Native.SetInterval(21_600);
+        Native.SetInterval(UpdateSettings.IntervalSeconds);
         Native.SetCanShutdown(canShutdown);
         Native.SetShutdown(shutdown);
         Native.SetError(failed);

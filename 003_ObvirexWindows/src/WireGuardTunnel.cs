@@ -11,7 +11,7 @@ public sealed class WireGuardTunnel : ITunnel
     /// <summary>
     /// The service name is built as the "WireGuardTunnel$" prefix plus the tunnel name.
     /// </summary>
-    const string TunnelName = "ObvirexI", ServiceName = "WireGuardTunnel$" + TunnelName;
+    internal const string TunnelName = "ObvirexI", ServiceName = "WireGuardTunnel$" + TunnelName;
     [DllImport("shell32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
     static extern nint CommandLineToArgvW(string command, out int count);
     [DllImport("kernel32.dll")]
