@@ -78,9 +78,10 @@ public sealed class ActivationClient
         }
         Envelope? envelope;
         try { envelope = JsonSerializer.Deserialize<Envelope>(data.ToArray(), Json); }
-        catch (JsonException) { throw new ObvirexException("invalid_response"); }
+        catch (JsonException) { if (response.IsSuccessStatusCode) throw new ObvirexException("invalid_response"); envelope = null; }
         // The body is parsed before the status check so a server error code in the envelope wins.
-        // Without one, 422 maps to platform_not_available and every other failure to unavailable.
+        // Without one, or with an error body that is not JSON (a proxy page, an empty 422), 422
+        // maps to platform_not_available and every other failure to unavailable.
         if (!response.IsSuccessStatusCode)
             throw new ObvirexException(envelope?.Code ?? (response.StatusCode == HttpStatusCode.UnprocessableEntity ? "platform_not_available" : "unavailable"));
         var job = envelope?.Data;
@@ -198,6 +199,7 @@ public sealed class ConnectionController
             try { await StopInternalAsync(); }
             catch { Set(ConnectionPhase.Failed, new ObvirexException("tunnel_stop_failed").Message); throw new ObvirexException("tunnel_stop_failed"); }
             Set(failure is OperationCanceledException ? ConnectionPhase.Disconnected : ConnectionPhase.Failed, failure is OperationCanceledException ? "Sin conexion" : SafeMessage(failure));
+            if (failure != e) throw failure;
             throw;
         }
         finally { gate.Release(); }

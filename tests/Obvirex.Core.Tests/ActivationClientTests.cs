@@ -14,6 +14,7 @@ public sealed class ActivationClientTests
         { HttpStatusCode.UnprocessableEntity, "{\"code\":\"device_limit\"}", "device_limit" },
         { HttpStatusCode.OK, new string(' ', 32 * 1024 + 1), "invalid_response" },
         { HttpStatusCode.OK, "<html>", "invalid_response" },
+        { HttpStatusCode.BadGateway, "<html>", "unavailable" },
         { HttpStatusCode.OK, Job("expired"), "expired" },
         { HttpStatusCode.OK, Job("failed", "profile_suspended"), "profile_suspended" },
         { HttpStatusCode.OK, Job("failed"), "unavailable" },
