@@ -158,12 +158,12 @@ public sealed class ConnectionController
             await tunnel.StopAsync(token);
             // The device identity is stored under a digest of the license, so each license keeps
             // one identity across runs and the raw license never appears in the key.
-            var licenseKey = "device-" + Credentials.Digest(license); var identityJson = store.Read(licenseKey); var identityStored = identityJson != null;
+            var identityKey = "device-" + Credentials.Digest(license); var identityJson = store.Read(identityKey); var identityStored = identityJson != null;
             var identity = identityJson == null ? new DeviceIdentity() : JsonSerializer.Deserialize<DeviceIdentity>(identityJson);
             if (identity == null || identity.Id == Guid.Empty || !Regex.IsMatch(identity.Secret, "\\A[0-9a-f]{64}\\z")) throw new ObvirexException("credentials_corrupt");
             // The new identity is saved before activation so a retry reuses it rather than
             // registering another device.
-            if (!identityStored) store.Save(licenseKey, JsonSerializer.Serialize(identity));
+            if (!identityStored) store.Save(identityKey, JsonSerializer.Serialize(identity));
             var job = await api.ActivateAsync(license, identity, deviceName, token);
             var configuration = VpnConfiguration.Parse(job.Configuration);
             // The license is persisted only after the server returns a configuration that parses.

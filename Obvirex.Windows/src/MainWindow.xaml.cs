@@ -40,7 +40,7 @@ public partial class MainWindow
         MinHeight = Math.Min(MinHeight, MaxHeight);
         Height = Math.Min(Height, MaxHeight);
         controller = new ConnectionController(vault, new ActivationClient(http, vault), new WireGuardTunnel());
-        controller.Changed += stateChanged;
+        controller.Changed += ConnectionStatusChanged;
 
         VersionText.Text = $"Version {typeof(UpdateSettings).Assembly.GetName().Version!.ToString(3)}";
         if (preview)
@@ -60,7 +60,7 @@ public partial class MainWindow
         if (!Dispatcher.HasShutdownStarted) Dispatcher.InvokeAsync(action);
     }
 
-    private void stateChanged(ConnectionStatus status) => Post(() => Apply(status));
+    private void ConnectionStatusChanged(ConnectionStatus status) => Post(() => Apply(status));
 
     private async void WindowLoaded(object? sender, RoutedEventArgs e)
     {
