@@ -61,7 +61,7 @@ internal sealed class ConnectionGuideWindow : Window
         counter.Foreground = (Brush)FindResource("Muted");
         footer.Children.Add(counter);
         // Value is Step + 1, so the first page already shows one unit of progress.
-        progress = new ProgressBar { Minimum = 0, Maximum = 4, Height = 4, Foreground = (Brush)FindResource("Blue") };
+        progress = new ProgressBar { Minimum = 0, Maximum = ConnectionGuide.Pages.Count, Height = 4, Foreground = (Brush)FindResource("Blue") };
         footer.Children.Add(progress);
         var navigation = new DockPanel { LastChildFill = false, Margin = new Thickness(0, 16, 0, 12) };
         previous = new Button { Content = "Atrás", Style = (Style)FindResource("LinkButton") };

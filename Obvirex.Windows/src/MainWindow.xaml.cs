@@ -231,8 +231,7 @@ public partial class MainWindow
 
     private void OpenUpdateSettings(object sender, RoutedEventArgs e)
     {
-        var window = new UpdateSettingsWindow(this);
-        window.ShowDialog();
+        new UpdateSettingsWindow(this).ShowDialog();
     }
 
     private void OpenConnectionGuide(object sender, RoutedEventArgs e) => ShowConnectionGuide();
@@ -317,7 +316,7 @@ internal sealed class UpdateSettingsWindow : Wpf.Window
         automatic.Checked += Toggle; automatic.Unchecked += Toggle; root.Children.Add(automatic);
         root.Children.Add(new Wpf.Controls.TextBlock { Text = "Se revisa al abrir y cada 6 horas. Los paquetes se verifican con firma. La instalacion espera a que la VPN este desconectada.", TextWrapping = TextWrapping.Wrap, FontSize = 12, Margin = new Thickness(0, 0, 0, 16) });
         var button = new Wpf.Controls.Button { Content = "Buscar actualizaciones...", IsEnabled = main.UpdaterReady }; button.Click += (_, _) => main.CheckUpdates(); root.Children.Add(button);
-        status = new Wpf.Controls.TextBlock { Text = main.UpdateStatus, TextWrapping = TextWrapping.Wrap, FontSize = 11, Margin = new Thickness(0, 14, 0, 0), Foreground = new SolidColorBrush(Color.FromRgb(112, 131, 154)) };
+        status = new Wpf.Controls.TextBlock { Text = main.UpdateStatus, TextWrapping = TextWrapping.Wrap, FontSize = 11, Margin = new Thickness(0, 14, 0, 0), Foreground = (Brush)FindResource("Muted") };
         root.Children.Add(status); Content = root;
         // The subscription is removed on close so the settings dialog does not stay referenced by
         // MainWindow after it closes.
